@@ -1,0 +1,29 @@
+using Phoenix.ZeroMQConnectors;
+
+namespace Phoenix.ZeroMQConnectors
+{
+    using ZeroMQ;
+
+    public sealed class ZeroMQClient : ZeroMQBase
+    {
+        protected override SocketType SocketType
+        {
+            get { return SocketType.REQ; }
+        }
+
+        public ZeroMQClient(string address) : base(address)
+        {            
+        }
+
+        public TResponse Send<TRequest, TResponse>(TRequest request)
+            where TRequest : IZeroMQRequest
+            where TResponse : class, IZeroMQResponse
+        {
+            var type = typeof(TResponse);
+            var cmdBuf = new ZeroMQCommand(request, type.Name).Serialize();
+            Socket.Send(cmdBuf);
+            var bytes = Socket.Recv();            
+            return bytes.Deserialize<IZeroMQResponse>() as TResponse;            
+        }                
+    }
+}

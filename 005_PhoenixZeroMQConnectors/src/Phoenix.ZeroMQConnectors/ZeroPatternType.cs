@@ -1,0 +1,8 @@
+namespace Phoenix.ZeroMQConnectors
+{
+    public enum ZeroPatternType
+    {
+        OneWay,
+        RequestResponse
+    }
+}
