@@ -417,7 +417,7 @@ namespace Phoenix.DataAccess
             if(includeID)
             {
                 var result = Database.BuildList(reader);
-                identity = Convert.ToInt32(result.First().IDENTITY);
+                identity = Convert.ToInt32(((dynamic)result.First()).IDENTITY);
             }
             else
                 reader.Close();

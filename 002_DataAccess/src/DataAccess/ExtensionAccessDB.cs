@@ -50,7 +50,7 @@ namespace Phoenix.DataAccess
 				return value;			
 		}
 
-		internal static void WalkExpression(Expression expression, StringBuilder builder)
+		internal static void WalkExpression(this Expression expression, StringBuilder builder)
 		{
 			if (expression as BinaryExpression != null)
 			{

@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
 
-namespace Phoenix.DataAccess
+namespace Phoenix.ReflectionExtensions
 {
 	public static class ILHelper
 	{
