@@ -287,6 +287,9 @@ namespace Phoenix.RedisConnectors {
     }
 
     public sealed class RedisSender : RedisServerBase {
+        static RedisSender() {
+            RedisCommandReply.Register();
+        }
         /// <summary>
         /// Initializes a new instance of the <see cref="RedisSender" /> class.
         /// </summary>

@@ -52,5 +52,6 @@ namespace Phoenix.RedisConnectors {
         string CommandID { get; set; }
         RedisPatternType Pattern { get; set; }
     }
+    public interface IRedisCommandReply { }
     public enum RedisPatternType { OneWay, RequestResponse }
 }
