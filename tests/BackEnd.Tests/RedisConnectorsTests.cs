@@ -64,11 +64,12 @@ namespace BackEnd.Tests
         public void OneWayCommandsReachTheHandler()
         {
             _sender.Send(new Note { Text = "sync" });
-            Assert.Contains("sync", Received);
+            lock (Received) Assert.Contains("sync", Received);
 
+            Arrived.Reset();
             _sender.Send(new Note { Text = "async", IsAsync = true });
             Assert.True(Arrived.WaitOne(5000));
-            Assert.Contains("async", Received);
+            lock (Received) Assert.Contains("async", Received);
         }
 
         [Fact]
