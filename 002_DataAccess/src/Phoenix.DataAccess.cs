@@ -21,6 +21,7 @@ namespace Phoenix.DataAccess
                 db.Connect(connectionString);
                 db.Database.UseTransaction = useTransaction;
                 action(db);
+                db.Database.Commit();
             }
         }
 
@@ -212,7 +213,7 @@ namespace Phoenix.DataAccess
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.AppendFormat("{0}JOIN {1} {2} ", string.IsNullOrWhiteSpace(type) ? string.Empty : type + " ", Database.GetTableNameWithSchema(ExpressionValue(expression)), ExpressionParameter(expression));
+            sb.AppendFormat("{0}JOIN {1} {2} ON ", string.IsNullOrWhiteSpace(type) ? string.Empty : type + " ", Database.GetTableNameWithSchema(ExpressionValue(expression)), ExpressionParameter(expression));
             sb.Append(Parse(predicate));
 
             Append(sb.ToString());
@@ -355,6 +356,8 @@ namespace Phoenix.DataAccess
                 {
                     if (memberExpression.Member.MemberType != MemberTypes.Property)
                         tableName = Expression.Lambda(memberExpression).Compile().DynamicInvoke() as string;
+                    else
+                        tableName = memberExpression.ToString();
                 }
                 else
                 {
@@ -416,7 +419,7 @@ namespace Phoenix.DataAccess
 
             if(includeID)
             {
-                var result = Database.BuildList(reader);
+                var result = Database.BuildList(reader).ToList();
                 identity = Convert.ToInt32(((dynamic)result.First()).IDENTITY);
             }
             else

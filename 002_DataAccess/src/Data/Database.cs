@@ -442,17 +442,24 @@ namespace Phoenix.DataAccess
 
             if (UseTransaction)
             {
-                using (this._transaction = Connection.BeginTransaction())
-                {
-                    ret = func();
+                if (this._transaction == null)
+                    this._transaction = Connection.BeginTransaction();
 
-                    _transaction.Commit();
-                }
+                ret = func();
             }
             else
                 ret = func();
 
             return ret;
+        }
+
+        /// <summary>
+        /// Commits the transaction that UseTransaction opened, once all the work is done.
+        /// </summary>
+        internal void Commit()
+        {
+            if (_transaction != null)
+                _transaction.Commit();
         }
 
         /// <summary>
