@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>Runs the built programs under Mono, each from a folder of its own.</summary>
+    public class ProgramsTests
+    {
+        static string Root([CallerFilePath] string file = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", ".."));
+        }
+
+        static string Folder(params string[] files)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in files)
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
+            return folder;
+        }
+
+        static Process Start(string folder, string fileName, string arguments, StringBuilder output)
+        {
+            var info = new ProcessStartInfo(fileName, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root(), "stubs", "bin") + Path.PathSeparator + info.EnvironmentVariables["PATH"];
+            var process = Process.Start(info);
+            process.StandardInput.Close();
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        [Fact]
+        public void RedisServerServiceRunsEachConfigAndSavesOnStop()
+        {
+            var folder = Folder("RedisServer.exe", "Phoenix.Services.Installer.dll", "redis-server.exe", "redis-cli.exe");
+            var port = Loopback.FreePort();
+            Directory.CreateDirectory(Path.Combine(folder, "configs"));
+            File.WriteAllText(Path.Combine(folder, "configs", port + ".conf"), string.Format("port {0}\ndbfilename {0}.rdb\n", port));
+            var output = new StringBuilder();
+            var lockFile = Path.Combine(folder, "service.lock");
+
+            var service = Start(folder, "mono-service", "--no-daemon -l:" + lockFile + " RedisServer.exe PServiceBus.Redis Server", output);
+            Loopback.WaitForPort(port);
+            using (var client = new TcpClient("127.0.0.1", port))
+            {
+                var stream = client.GetStream();
+                stream.Write(Encoding.ASCII.GetBytes("PING\r\n"), 0, 6);
+                var reply = new byte[7];
+                Assert.Equal("+PONG\r\n", Encoding.ASCII.GetString(reply, 0, stream.Read(reply, 0, 7)));
+            }
+            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            Assert.True(service.WaitForExit(20000));
+
+            Assert.True(File.Exists(Path.Combine(folder, port + ".rdb")));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+            lock (output)
+            {
+                Assert.Contains("sc.exe failure PServiceBus.Redis Server", output.ToString());
+                Assert.Contains("netsh.exe advfirewall firewall add rule name=RedisServer" + port + " dir=in action=allow protocol=TCP localport=" + port, output.ToString());
+            }
+            Directory.Delete(folder, true);
+        }
+    }
+}
