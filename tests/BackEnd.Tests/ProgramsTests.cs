@@ -55,6 +55,10 @@ namespace BackEnd.Tests
                 var reply = new byte[7];
                 Assert.Equal("+PONG\r\n", Encoding.ASCII.GetString(reply, 0, stream.Read(reply, 0, 7)));
             }
+            // mono-service hears TERM once OnStart, whose last step is netsh.exe's, has returned
+            for (var i = 0; i < 100 && !output.ToString().Contains("localport="); i++)
+                System.Threading.Thread.Sleep(100);
+            System.Threading.Thread.Sleep(1000);
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Assert.True(service.WaitForExit(20000));
 
