@@ -25,15 +25,23 @@ namespace BackEnd.Tests
             return folder;
         }
 
-        static Process Start(string folder, string fileName, string arguments, StringBuilder output)
+        static Process Start(string folder, string fileName, string arguments, StringBuilder output, string programFiles = null, string services = null)
         {
             var info = new ProcessStartInfo(fileName, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            info.EnvironmentVariables["ProgramFiles(x86)"] = programFiles;
+            info.EnvironmentVariables["SERVICE_CONTROLLER_STATE"] = services;
             info.EnvironmentVariables["PATH"] = Path.Combine(Root(), "stubs", "bin") + Path.PathSeparator + info.EnvironmentVariables["PATH"];
             var process = Process.Start(info);
             process.StandardInput.Close();
             process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             return process;
+        }
+
+        static void WaitFor(StringBuilder output, string text)
+        {
+            for (var i = 0; i < 200 && !output.ToString().Contains(text); i++)
+                System.Threading.Thread.Sleep(100);
         }
 
         [Fact]
@@ -56,8 +64,7 @@ namespace BackEnd.Tests
                 Assert.Equal("+PONG\r\n", Encoding.ASCII.GetString(reply, 0, stream.Read(reply, 0, 7)));
             }
             // mono-service hears TERM once OnStart, whose last step is netsh.exe's, has returned
-            for (var i = 0; i < 100 && !output.ToString().Contains("localport="); i++)
-                System.Threading.Thread.Sleep(100);
+            WaitFor(output, "localport=");
             System.Threading.Thread.Sleep(1000);
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Assert.True(service.WaitForExit(20000));
@@ -69,6 +76,52 @@ namespace BackEnd.Tests
                 Assert.Contains("sc.exe failure PServiceBus.Redis Server", output.ToString());
                 Assert.Contains("netsh.exe advfirewall firewall add rule name=RedisServer" + port + " dir=in action=allow protocol=TCP localport=" + port, output.ToString());
             }
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void PSBResetRestartsTheServicesAndWipesRedisData()
+        {
+            var folder = Folder("PSBReset.exe", "ServiceController.dll");
+            var redisFolder = Directory.CreateDirectory(Path.Combine(folder, "Program Files", "PServiceBus", "Redis Server")).FullName;
+            File.WriteAllText(Path.Combine(redisFolder, "6379.rdb"), "data");
+            var services = Directory.CreateDirectory(Path.Combine(folder, "services")).FullName;
+            foreach (var service in new[] { "PServiceBus.ServiceMonitor", "PServiceBus.Redis Server", "PServiceBus.Gateway", "PServiceBus.Web" })
+                File.WriteAllText(Path.Combine(services, service), "Running");
+            var output = new StringBuilder();
+
+            var reset = Start(folder, "mono", "PSBReset.exe", output, Path.Combine(folder, "Program Files"), services);
+            // play the monitor: once it runs again, it starts the other services
+            WaitFor(output, "Starting PServiceBus.Monitor Service Completed");
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(services, "PServiceBus.ServiceMonitor")));
+            Assert.Equal("Stopped", File.ReadAllText(Path.Combine(services, "PServiceBus.Gateway")));
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(services, "PServiceBus.Redis Server")));
+            Assert.Empty(Directory.GetFiles(redisFolder));
+            File.WriteAllText(Path.Combine(services, "PServiceBus.Gateway"), "Running");
+            Assert.False(reset.WaitForExit(1000));
+            File.WriteAllText(Path.Combine(services, "PServiceBus.Web"), "Running");
+
+            Assert.True(reset.WaitForExit(10000));
+            reset.WaitForExit();
+            lock (output)
+            {
+                Assert.Contains("Clearing Redis database files Completed", output.ToString());
+                Assert.EndsWith("PServiceBus Reset Successfully. Press enter to exit", output.ToString().Trim());
+            }
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void PSBResetEndsWhenPServiceBusIsNotInstalled()
+        {
+            var folder = Folder("PSBReset.exe", "ServiceController.dll");
+            var output = new StringBuilder();
+
+            var reset = Start(folder, "mono", "PSBReset.exe", output, folder, folder);
+
+            Assert.True(reset.WaitForExit(10000));
+            reset.WaitForExit();
+            lock (output) Assert.Equal("Could not find any installation of PServiceBus on this machine. Press enter to exit", output.ToString().Trim());
             Directory.Delete(folder, true);
         }
     }
