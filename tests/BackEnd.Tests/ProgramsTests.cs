@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -122,6 +125,35 @@ namespace BackEnd.Tests
             Assert.True(reset.WaitForExit(10000));
             reset.WaitForExit();
             lock (output) Assert.Equal("Could not find any installation of PServiceBus on this machine. Press enter to exit", output.ToString().Trim());
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void AssemblyMergerMergesBinariesAndKeepsOnlyTheExcludedFiles()
+        {
+            var folder = Folder("AssemblyMerger.exe", "AssemblyMerger.exe.config", "ILMerge.exe", "ILRepack.exe");
+            var binaries = Directory.CreateDirectory(Path.Combine(folder, "Binaries")).FullName;
+            var merged = ("PServiceBus.Core Phoenix.ReflectionExtensions PServiceBus.Gateway.Interfaces PServiceBus.Gateway.ZeroMQ PServiceBus.Gateway.Redis PServiceBus.EmailTransport " +
+                "PServiceBus.MSMQ PServiceBus.MSSQLTransport PServiceBus.RabbitMQ RabbitMQ.Client PServiceBus.Redis PServiceBus.Cassandra Apache.Cassandra Cassandraemon Thrift " +
+                "PServiceBus.Services.Gateway PServiceBus.Services.Web PServiceBus.Tcp PServiceBus.Ftp PServiceBus.Transports PServiceBus.WCF.NetTcpTransport PServiceBus.Workflow.Activities " +
+                "Phoenix.ZeroMQConnectors Phoenix.RedisConnectors clrzmq MessageShark ServiceStack.Text ServiceStack.Redis ServiceStack.Interfaces ServiceStack.Common " +
+                "PServiceBus.Serializer.Xml PServiceBus.MessageProxy PServiceBus.Client").Split(' ');
+            foreach (var name in merged.Concat(new[] { "PServiceBus.WindowsPhone", "PServiceBus.Silverlight", "Json.WindowsPhone" }))
+            {
+                var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Save, binaries);
+                assembly.DefineDynamicModule(name, name + ".dll").DefineType(name + ".Marker", TypeAttributes.Public).CreateType();
+                assembly.Save(name + ".dll");
+            }
+
+            var merger = Start(folder, "mono", "AssemblyMerger.exe", new StringBuilder());
+            Assert.True(merger.WaitForExit(120000));
+
+            var types = Assembly.Load(File.ReadAllBytes(Path.Combine(binaries, "PServiceBus.dll"))).GetTypes().Select(type => type.FullName).ToList();
+            Assert.All(merged, name => Assert.Contains(name + ".Marker", types));
+            types = Assembly.Load(File.ReadAllBytes(Path.Combine(binaries, "PServiceBus.WindowsPhone.dll"))).GetTypes().Select(type => type.FullName).ToList();
+            Assert.Equal(new[] { "Json.WindowsPhone.Marker", "PServiceBus.WindowsPhone.Marker" }, types.Where(type => type.EndsWith(".Marker")).OrderBy(type => type));
+            Assert.Equal(new[] { "Apache.Cassandra.dll", "Cassandraemon.dll", "PServiceBus.WindowsPhone.dll", "PServiceBus.dll", "RabbitMQ.Client.dll", "ServiceStack.Common.dll", "ServiceStack.Interfaces.dll", "ServiceStack.Redis.dll", "ServiceStack.Text.dll", "Thrift.dll" },
+                Directory.GetFiles(binaries).Select(Path.GetFileName).OrderBy(file => file, StringComparer.Ordinal));
             Directory.Delete(folder, true);
         }
     }
