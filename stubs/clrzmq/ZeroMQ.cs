@@ -16,12 +16,9 @@ namespace ZeroMQ
 
     public class ZmqSocketException : Exception
     {
-        public ZmqSocketException(int errorCode, string message) : base(message)
+        public ZmqSocketException(int errorCode, string message) : base(message + " (" + errorCode + ")")
         {
-            ErrorCode = errorCode;
         }
-
-        public int ErrorCode { get; private set; }
     }
 
     public class ZmqContext : IDisposable
