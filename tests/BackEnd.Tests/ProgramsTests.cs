@@ -150,9 +150,12 @@ namespace BackEnd.Tests
 
             var types = Assembly.Load(File.ReadAllBytes(Path.Combine(binaries, "PServiceBus.dll"))).GetTypes().Select(type => type.FullName).ToList();
             Assert.All(merged, name => Assert.Contains(name + ".Marker", types));
-            types = Assembly.Load(File.ReadAllBytes(Path.Combine(binaries, "PServiceBus.WindowsPhone.dll"))).GetTypes().Select(type => type.FullName).ToList();
-            Assert.Equal(new[] { "Json.WindowsPhone.Marker", "PServiceBus.WindowsPhone.Marker" }, types.Where(type => type.EndsWith(".Marker")).OrderBy(type => type));
-            Assert.Equal(new[] { "Apache.Cassandra.dll", "Cassandraemon.dll", "PServiceBus.WindowsPhone.dll", "PServiceBus.dll", "RabbitMQ.Client.dll", "ServiceStack.Common.dll", "ServiceStack.Interfaces.dll", "ServiceStack.Redis.dll", "ServiceStack.Text.dll", "Thrift.dll" },
+            foreach (var output in new[] { "PServiceBus.WindowsPhone", "PServiceBus.Silverlight" })
+            {
+                types = Assembly.Load(File.ReadAllBytes(Path.Combine(binaries, output + ".dll"))).GetTypes().Select(type => type.FullName).ToList();
+                Assert.Equal(new[] { "Json.WindowsPhone.Marker", output + ".Marker" }, types.Where(type => type.EndsWith(".Marker")).OrderBy(type => type));
+            }
+            Assert.Equal(new[] { "Apache.Cassandra.dll", "Cassandraemon.dll", "PServiceBus.Silverlight.dll", "PServiceBus.WindowsPhone.dll", "PServiceBus.dll", "RabbitMQ.Client.dll", "ServiceStack.Common.dll", "ServiceStack.Interfaces.dll", "ServiceStack.Redis.dll", "ServiceStack.Text.dll", "Thrift.dll" },
                 Directory.GetFiles(binaries).Select(Path.GetFileName).OrderBy(file => file, StringComparer.Ordinal));
             Directory.Delete(folder, true);
         }

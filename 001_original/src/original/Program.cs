@@ -20,6 +20,7 @@ namespace AssemblyMerger
                                                                 "Apache.Cassandra.dll",
                                                                 "Cassandraemon.dll",
                                                                 "PServiceBus.WindowsPhone.dll",
+                                                                "PServiceBus.Silverlight.dll",
                                                                 "PServiceBus.dll",
                                                                 "BookSleeve.dll"
                                                             };
