@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Data;
@@ -130,11 +131,15 @@ namespace Phoenix.DataAccess
                 
                 if (type == typeof(bool))
                     value = ((bool) value) ? "1" : "0";
+                else if (type.IsEnum)
+                    value = Convert.ChangeType(value, Enum.GetUnderlyingType(type));
+                else if (type == typeof(DateTime) || type == typeof(DateTimeOffset))
+                    value = ((IFormattable)value).ToString(type == typeof(DateTime) ? "yyyy-MM-ddTHH:mm:ss.fff" : "yyyy-MM-ddTHH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
                 
-                bool requiresQuote = new Type[] { typeof(DateTime), typeof(string), typeof(Guid) }.Contains(type);
+                bool requiresQuote = new Type[] { typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(char), typeof(string), typeof(Guid) }.Contains(type);
 
                 columns.Add(string.Format("[{0}]", prop.Name));
-                values.Add(string.Format("{0}{1}{0}", requiresQuote ? "'" : "", value.ToString().Replace("'", "''")));
+                values.Add(string.Format("{0}{1}{0}", requiresQuote ? "'" : "", Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''")));
             }
 
             string query = string.Format("INSERT INTO {0}({1}) VALUES({2});{3}"
@@ -164,10 +169,14 @@ namespace Phoenix.DataAccess
 
                 if (type == typeof(bool))
                     value = ((bool)value) ? "1" : "0";
+                else if (type.IsEnum)
+                    value = Convert.ChangeType(value, Enum.GetUnderlyingType(type));
+                else if (type == typeof(DateTime) || type == typeof(DateTimeOffset))
+                    value = ((IFormattable)value).ToString(type == typeof(DateTime) ? "yyyy-MM-ddTHH:mm:ss.fff" : "yyyy-MM-ddTHH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
 
-                bool requiresQuote = new Type[] { typeof(DateTime), typeof(string), typeof(Guid) }.Contains(type);
+                bool requiresQuote = new Type[] { typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(char), typeof(string), typeof(Guid) }.Contains(type);
 
-                values.Add(string.Format("[{0}] = {1}{2}{1}", prop.Name, requiresQuote ? "'" : "", value.ToString().Replace("'", "''")));
+                values.Add(string.Format("[{0}] = {1}{2}{1}", prop.Name, requiresQuote ? "'" : "", Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''")));
             }
 
             string query = string.Format("UPDATE {0} SET {1} FROM {2} {0}", alias, string.Join(",", values.ToArray()), tableName);
@@ -216,7 +225,7 @@ namespace Phoenix.DataAccess
             sb.AppendFormat("{0}JOIN {1} {2} ON ", string.IsNullOrWhiteSpace(type) ? string.Empty : type + " ", Database.GetTableNameWithSchema(ExpressionValue(expression)), ExpressionParameter(expression));
             sb.Append(Parse(predicate));
 
-            Append(sb.ToString());
+            Append("{0}", sb.ToString());
 
             return this;
         }
@@ -467,7 +476,7 @@ namespace Phoenix.DataAccess
         public EntityModel Union(EntityModel model)
         {
             Append("\r\nUNION\r\n");
-            Append(model.ToString());
+            Append("{0}", model.ToString());
             return this;
         }
         #endregion

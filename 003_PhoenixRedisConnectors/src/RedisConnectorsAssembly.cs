@@ -40,6 +40,7 @@ namespace Phoenix.RedisConnectors {
                 var threadID = Thread.CurrentThread.ManagedThreadId;
                 if(this._connections == null) this._connections = new System.Collections.Concurrent.ConcurrentDictionary<int, RedisNativeClient>();
                 if(!this._connections.TryGetValue(threadID, out client) || client == null || (client != null && (!client.IsSocketConnected() || client.HadExceptions))) {
+                    if(client != null) client.Dispose();
                     client = new RedisNativeClient(this._host, this._port);
                     client.ReceiveTimeout = client.SendTimeout = 100000000;
                     this._connections[threadID] = client;
@@ -117,10 +118,11 @@ namespace Phoenix.RedisConnectors {
             var resName = string.Format("Phoenix.RedisConnectors.Server.{0}.redis-server.exe", is64BitOS ? "x64" : "x86");
             var dirPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "redis-server.exe");
             if(File.Exists(dirPath) == false) {
-                var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resName);
-                var bytes = new byte[stream.Length];
-                stream.Read(bytes, 0, (int)stream.Length);
-                File.WriteAllBytes(dirPath, bytes);
+                using(var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resName)) {
+                    var bytes = new byte[stream.Length];
+                    stream.Read(bytes, 0, (int)stream.Length);
+                    File.WriteAllBytes(dirPath, bytes);
+                }
             }
 
             StopRedis();
@@ -159,25 +161,27 @@ namespace Phoenix.RedisConnectors {
         static Func<object, object> GetFunc<TRequest, TResponse>(Func<TRequest, TResponse> func)
             where TRequest : class
             where TResponse : class {
-            var func_func = new System.Reflection.Emit.DynamicMethod(func.Method.Name + "func", _objectType, _objParams, true);
+            var func_func = new System.Reflection.Emit.DynamicMethod(func.Method.Name + "func", _objectType, new[] { typeof(Func<TRequest, TResponse>), _objectType }, true);
             var il = func_func.GetILGenerator();
-            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); // the handler, target and all
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
             il.Emit(System.Reflection.Emit.OpCodes.Isinst, typeof(TRequest)); //obj => obj as TRequest
-            il.Emit(System.Reflection.Emit.OpCodes.Call, func.Method);
+            il.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Func<TRequest, TResponse>).GetMethod("Invoke"));
             il.Emit(System.Reflection.Emit.OpCodes.Isinst, typeof(object)); // -> as object
             il.Emit(System.Reflection.Emit.OpCodes.Ret);
-            var dele = func_func.CreateDelegate(typeof(Func<object, object>)) as Func<object, object>;
+            var dele = func_func.CreateDelegate(typeof(Func<object, object>), func) as Func<object, object>;
             return dele;
         }
         static Action<object> GetAction<TCommand>(Action<TCommand> action)
             where TCommand : class {
-            var func_action = new System.Reflection.Emit.DynamicMethod(action.Method.Name + "action", typeof(void), _objParams, true);
+            var func_action = new System.Reflection.Emit.DynamicMethod(action.Method.Name + "action", typeof(void), new[] { typeof(Action<TCommand>), _objectType }, true);
             var il = func_action.GetILGenerator();
-            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); // the handler, target and all
+            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
             il.Emit(System.Reflection.Emit.OpCodes.Isinst, typeof(TCommand));
-            il.Emit(System.Reflection.Emit.OpCodes.Call, action.Method);
+            il.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Action<TCommand>).GetMethod("Invoke"));
             il.Emit(System.Reflection.Emit.OpCodes.Ret);
-            return func_action.CreateDelegate(typeof(Action<object>)) as Action<object>;
+            return func_action.CreateDelegate(typeof(Action<object>), action) as Action<object>;
         }
         public void Register<TRequest, TResponse>(Func<TRequest, TResponse> command)
             where TRequest : class
@@ -213,6 +217,7 @@ namespace Phoenix.RedisConnectors {
                 } catch(Exception ex) {
                     this.OnErrorReceived(ex);
                 }
+                _handle.Unregister(null);
                 _handle = ThreadPool.RegisterWaitForSingleObject(_reset, this.ProcessEvent, null, 1, true);
             } else {
                 _handle.Unregister(null);
@@ -313,7 +318,7 @@ namespace Phoenix.RedisConnectors {
                 send.CommandID = commandID;
                 Connection.RPush(_requestName, send.Serialize());
 
-                var messages = Connection.BRPop(commandID, TIMEOUT);
+                var messages = Connection.BRPop(commandID, (int)Timeout.TotalSeconds);
                 var responseData = (messages != null && messages.Length > 0) ? messages[1] : null;
                 Connection.Del(commandID);
                 if(responseData != null && responseData.Length > 0) {
@@ -334,8 +339,10 @@ namespace Phoenix.RedisConnectors {
             send.CommandID = commandID;
             send.Key = typeof(TRequest).Name + typeof(TResponse).Name;
             Connection.RPush(_requestName, send.Serialize());
-            var messages = Connection.BRPop(commandID, TIMEOUT);
+            var messages = Connection.BRPop(commandID, (int)Timeout.TotalSeconds);
             Connection.Del(commandID);
+            if(messages == null)
+                throw new TimeoutException(string.Format("No reply to {0} within {1}", send.Key, Timeout));
             var response = messages[1].Deserialize<IRedisCommandReply>();
             if(response is RedisCommandReply)
                 throw new RedisFaultException((response as RedisCommandReply).Exception);

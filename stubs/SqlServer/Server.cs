@@ -187,13 +187,17 @@ namespace SqlServer
                     var procedure = nameLength == 0xFFFF ? (input.ReadUInt16() == 10 ? "sp_executesql" : "") : Encoding.Unicode.GetString(input.ReadBytes(nameLength * 2));
                     input.ReadUInt16();
                     var parameters = new List<KeyValuePair<string, object>>();
+                    string missing = null;
                     while (input.BaseStream.Position < input.BaseStream.Length)
                     {
                         var parameter = Encoding.Unicode.GetString(input.ReadBytes(input.ReadByte() * 2));
-                        input.ReadByte();
+                        // sent as DEFAULT (SqlClient's null value): no parameter here declares a default
+                        if ((input.ReadByte() & 0x02) != 0) missing = missing ?? parameter;
                         parameters.Add(new KeyValuePair<string, object>(parameter, ReadValue(input)));
                     }
-                    if (procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
+                    if (missing != null)
+                        Results(output, () => { throw new InvalidOperationException(string.Format("The query expects the parameter '{0}', which was not supplied.", missing)); }, 0xFE);
+                    else if (procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                         Results(output, () => _engine.Execute((string)parameters[0].Value, parameters.Skip(2).ToDictionary(p => p.Key, p => p.Value)), 0xFE);
                     else
                         Results(output, () => _engine.Call(procedure, parameters.ToDictionary(p => p.Key, p => p.Value)), 0xFE);

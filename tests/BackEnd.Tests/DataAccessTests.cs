@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Phoenix.DataAccess;
@@ -15,6 +16,7 @@ namespace BackEnd.Tests
         internal int Age { get; set; }
         public bool Active { get; set; }
         public double Score { get; set; }
+        public DateTime? Born { get; set; }
     }
 
     public class Pet
@@ -78,6 +80,9 @@ namespace BackEnd.Tests
             var people = Run(m => m.From<Person>("x").Where<Person>(x => x.Name == "Cy").Select<Person>().ToList());
             Assert.Equal(45, people.Single().Age);
             Assert.Equal(3.5, people.Single().Score);
+
+            // a query left part read releases the connection for the next
+            Assert.Equal(3, Run(m => { m.From(p => "Person").Select().First(); m.From<Person>("x").Select<Person>().First(); return m.From(p => "Person").Select().Count(); }));
         }
 
         [Fact]
@@ -103,6 +108,9 @@ namespace BackEnd.Tests
 
             var byName = Run(m => m.Query("SELECT Age FROM dbo.Person WHERE Name = @Name", new Dictionary<string, dynamic> { { "Name", "Bob" } }).First().ToList());
             Assert.Equal(35, (int)byName.Single().Age);
+
+            Assert.Equal(3, Run(m => (int)m.Query("SELECT COUNT(*) AS N FROM dbo.Person WHERE @Name IS NULL", new { Name = (string)null }).First().Single().N));
+            Assert.Equal(3, Run(m => (int)m.Query("SELECT COUNT(*) AS N FROM dbo.Person WHERE @Name IS NULL", new Dictionary<string, dynamic> { { "Name", null } }).First().Single().N));
 
             Assert.Equal(3, Run(m => (int)m.Query("SELECT COUNT(*) AS N FROM dbo.Person").First().Single().N));
 
@@ -157,8 +165,23 @@ namespace BackEnd.Tests
         {
             var name = "O'Neil";
             var limit = 7;
-            var sql = Run(m => m.From(p => "Person").Where<Person>(p => (p.Age + 1) * 2 >= 10 && p.Name != name || p.Active == false && p.Score <= 1.5 || p.Name == "x" && p.Id < limit).ToString());
-            Assert.Equal("SELECT   * FROM [dbo].[Person] p \nWHERE ((((((p.Age + 1) * 2) >= 10) AND (p.Name <> 'O''Neil')) OR ((p.Active = 0) AND (p.Score <= 1.5))) OR ((p.Name = 'x') AND (p.Id < 7)))", sql);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var sql = Run(m => m.From(p => "Person").Where<Person>(p => (p.Age + 1) * 2 >= 10 && p.Name != name || p.Active == false && p.Score <= 1.5 || p.Name == "x" && p.Id < limit).ToString());
+                Assert.Equal("SELECT   * FROM [dbo].[Person] p \nWHERE ((((((p.Age + 1) * 2) >= 10) AND (p.Name <> 'O''Neil')) OR ((p.Active = 0) AND (p.Score <= 1.5))) OR ((p.Name = 'x') AND (p.Id < 7)))", sql);
+
+                var born = new DateTime(2012, 3, 4, 5, 6, 7);
+                var other = new Person { Name = "Ann" };
+                string none = null;
+                sql = Run(m => m.From(p => "Person").Where<Person>(p => !(p.Age > -limit) && p.Born == born || p.Name == other.Name && p.Born == null && p.Name != none).ToString());
+                Assert.Equal("SELECT   * FROM [dbo].[Person] p \nWHERE ((NOT (p.Age > -7) AND (p.Born = '2012-03-04T05:06:07.000')) OR (((p.Name = 'Ann') AND (p.Born IS NULL)) AND (p.Name IS NOT NULL)))", sql);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

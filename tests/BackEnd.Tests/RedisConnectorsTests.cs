@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using MessageShark;
 using Phoenix.RedisConnectors;
 using Xunit;
@@ -40,8 +41,8 @@ namespace BackEnd.Tests
             var port = Loopback.FreePort();
             _receiver = new RedisReceiver("tests", "127.0.0.1", port);
             _receiver.ErrorReceived = ex => { lock (_errors) _errors.Add(ex); };
-            _receiver.Register<Note>(Take);
-            _receiver.Register<Note, Echo>(Reply);
+            _receiver.Register<Note>(note => Take(note));
+            _receiver.Register<Note, Echo>(note => Reply(note));
             _receiver.Start();
             Loopback.WaitForPort(port);
             _sender = new RedisSender("tests", "127.0.0.1", port);
@@ -84,6 +85,13 @@ namespace BackEnd.Tests
             Assert.Contains("handler failed", Assert.Throws<RedisFaultException>(() => _sender.Send(new Note { Text = "fail" })).Message);
             Assert.Contains("handler failed", Assert.Throws<RedisFaultException>(() => _sender.Send<Note, Echo>(new Note { Text = "fail" })).Message);
             lock (_errors) Assert.Contains(_errors, ex => ex.Message == "handler failed");
+        }
+
+        [Fact]
+        public void RequestNobodyAnswersTimesOut()
+        {
+            var send = Task.Run(() => _sender.Send<Note, Note>(new Note { Text = "nobody" }));
+            Assert.IsType<TimeoutException>(Assert.Throws<AggregateException>(() => send.Wait(30000)).InnerException);
         }
 
         public void Dispose()

@@ -267,10 +267,15 @@ namespace Phoenix.DataAccess
         /// </returns>
         internal IEnumerable<object> BuildList(IDataReader reader)
         {
-            foreach (var item in GetDynamicObjects(reader))
-                yield return item;
-
-            reader.Close();
+            try
+            {
+                foreach (var item in GetDynamicObjects(reader))
+                    yield return item;
+            }
+            finally
+            {
+                reader.Close();
+            }
         }
 
         /// <summary>
@@ -291,10 +296,15 @@ namespace Phoenix.DataAccess
         internal IEnumerable<T> BuildList<T>(IDataReader reader)
             where T : class
         {
-            foreach (var item in GetPOCOEntity<T>(reader))
-                yield return item;
-
-            reader.Close();
+            try
+            {
+                foreach (var item in GetPOCOEntity<T>(reader))
+                    yield return item;
+            }
+            finally
+            {
+                reader.Close();
+            }
         }
 
         /// <summary>
@@ -324,7 +334,7 @@ namespace Phoenix.DataAccess
                     command.CommandText = procName;
 
                     @params.ToList().ForEach(x => command.Parameters.Add(
-                            new SqlParameter("@" + x.Key, x.Value)));
+                            new SqlParameter("@" + x.Key, x.Value ?? DBNull.Value)));
 
                     return ExecuteCommand(command);
                 }
@@ -356,7 +366,7 @@ namespace Phoenix.DataAccess
 
                     value.GetType().GetPropertiesEx().ToList().ForEach(
                             x => command.Parameters.Add(new SqlParameter("@" + x.Name,
-                                x.GetValueEx(value))));
+                                x.GetValueEx(value) ?? DBNull.Value)));
 
                     return ExecuteCommand(command);
                 }
@@ -386,7 +396,7 @@ namespace Phoenix.DataAccess
                     command.CommandText = query;
 
                     @params.ToList().ForEach(x => command.Parameters.Add(
-                            new SqlParameter("@" + x.Key, x.Value)));
+                            new SqlParameter("@" + x.Key, x.Value ?? DBNull.Value)));
 
                     return ExecuteCommand(command);
                 }
@@ -460,6 +470,7 @@ namespace Phoenix.DataAccess
         {
             if (_transaction != null)
                 _transaction.Commit();
+            _transaction = null;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Text;
 using System.Collections.Generic;
@@ -42,12 +43,16 @@ namespace Phoenix.DataAccess
 
 		private static Object Normalize(Object value)
 		{
+			if (value == null)
+				return "NULL";
 			if (typeof(Boolean) == value.GetType())
 				return ((Boolean)value) ? "1" : "0";
 			else if (typeof(String) == value.GetType() || typeof(Guid) == value.GetType())
 				return String.Format("'{0}'", value.ToString().Replace("'", "''"));
+			else if (typeof(DateTime) == value.GetType())
+				return String.Format(CultureInfo.InvariantCulture, "'{0:yyyy-MM-ddTHH:mm:ss.fff}'", value);
 			else
-				return value;			
+				return Convert.ToString(value, CultureInfo.InvariantCulture);			
 		}
 
 		internal static void WalkExpression(this Expression expression, StringBuilder builder)
@@ -58,14 +63,17 @@ namespace Phoenix.DataAccess
 				bool parenteses = binaryexpression.Left != null && binaryexpression.Right != null;
 				if (parenteses) builder.Append("(");
 				WalkExpression(binaryexpression.Left, builder);
-				builder.AppendFormat(" {0} ", GetOperator(binaryexpression.NodeType));
-				WalkExpression(binaryexpression.Right, builder);
+				var right = new StringBuilder();
+				WalkExpression(binaryexpression.Right, right);
+				var isNull = right.ToString() == "NULL";
+				builder.AppendFormat(" {0} ", isNull && binaryexpression.NodeType == ExpressionType.Equal ? "IS" : isNull && binaryexpression.NodeType == ExpressionType.NotEqual ? "IS NOT" : GetOperator(binaryexpression.NodeType));
+				builder.Append(right);
 				if (parenteses) builder.Append(")");
 			}
 			else if (expression as MemberExpression != null)
 			{
 				var memberexpression = (expression as MemberExpression);
-				if (memberexpression.ToString().Contains("_DisplayClass"))
+				if (!(memberexpression.Expression is ParameterExpression))
 					builder.Append(Normalize(Expression.Lambda(memberexpression).Compile().DynamicInvoke()));
 				else
 					builder.Append(memberexpression.ToString());
@@ -74,6 +82,14 @@ namespace Phoenix.DataAccess
 				builder.Append(Normalize((expression as ConstantExpression).Value));
 			else if (expression as ParameterExpression != null)
 				builder.Append((expression as ParameterExpression).Name);				
+			else if (expression as UnaryExpression != null)
+			{
+				if (expression.NodeType == ExpressionType.Not)
+					builder.AppendFormat("{0} ", GetOperator(expression.NodeType));
+				else if (expression.NodeType == ExpressionType.Negate)
+					builder.Append("-");
+				WalkExpression((expression as UnaryExpression).Operand, builder);
+			}
 		}
 	}
 }

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -8,7 +8,7 @@ namespace Phoenix.ReflectionExtensions
 {
 	public static class ILHelper
 	{
-		private static readonly Dictionary<Type, Func<Object>> CachedDictFuncNew = new Dictionary<Type, Func<Object>>();
+		private static readonly ConcurrentDictionary<Type, Func<Object>> CachedDictFuncNew = new ConcurrentDictionary<Type, Func<Object>>();
 
 		private static Func<Object> ILNew<T>() 
                     where T : class

@@ -69,7 +69,7 @@ namespace Phoenix.Services.Installer {
       serviceInstaller.ServiceName = service;
       serviceInstaller.DisplayName = displayName;
       serviceInstaller.Description = description;
-      serviceInstaller.StartType = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), startMode);
+      serviceInstaller.StartType = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), startMode, true);
     }
 
     public string GetContextParameter(string key) {
@@ -90,7 +90,7 @@ namespace Phoenix.Services.Installer {
       string key = string.Format(@"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Services\{0}", serviceInstaller.ServiceName);
       string id = GetContextParameter("id");
       string path = Registry.GetValue(key, "ImagePath", "") as string;
-      path = path.Replace("\\", "/").Replace("\"", "");
+      path = "\"" + path.Replace("\\", "/").Replace("\"", "") + "\"";
       path = path + " " + id;
       Registry.SetValue(key, "ImagePath", path);
     }
