@@ -126,8 +126,9 @@ namespace ZeroMQ
                 lock (_sync)
                 {
                     ThrowIfDisposed();
-                    var wait = deadline - DateTime.UtcNow;
-                    if (_socket.TryReceiveFrameBytes(wait < Slice ? (wait > TimeSpan.Zero ? wait : TimeSpan.Zero) : Slice, out message))
+                    // whole milliseconds: NetMQ waits without end on a part of one
+                    var wait = Math.Floor(Math.Min(Slice.TotalMilliseconds, Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds)));
+                    if (_socket.TryReceiveFrameBytes(TimeSpan.FromMilliseconds(wait), out message))
                     {
                         ReceiveStatus = ReceiveStatus.Received;
                         size = message.Length;

@@ -54,11 +54,15 @@ namespace BackEnd.Tests
             var port = Loopback.FreePort();
             Directory.CreateDirectory(Path.Combine(folder, "configs"));
             File.WriteAllText(Path.Combine(folder, "configs", port + ".conf"), string.Format("port {0}\ndbfilename {0}.rdb\n", port));
+            var nested = Loopback.FreePort();
+            Directory.CreateDirectory(Path.Combine(folder, "configs", "more"));
+            File.WriteAllText(Path.Combine(folder, "configs", "more", nested + ".conf"), string.Format("port {0}\ndbfilename {0}.rdb\n", nested));
             var output = new StringBuilder();
             var lockFile = Path.Combine(folder, "service.lock");
 
             var service = Start(folder, "mono-service", "--no-daemon -l:" + lockFile + " RedisServer.exe PServiceBus.Redis Server", output);
             Loopback.WaitForPort(port);
+            Loopback.WaitForPort(nested);
             using (var client = new TcpClient("127.0.0.1", port))
             {
                 var stream = client.GetStream();
@@ -67,12 +71,14 @@ namespace BackEnd.Tests
                 Assert.Equal("+PONG\r\n", Encoding.ASCII.GetString(reply, 0, stream.Read(reply, 0, 7)));
             }
             // mono-service hears TERM once OnStart, whose last step is netsh.exe's, has returned
-            WaitFor(output, "localport=");
+            WaitFor(output, "localport=" + port);
+            WaitFor(output, "localport=" + nested);
             System.Threading.Thread.Sleep(1000);
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Assert.True(service.WaitForExit(20000));
 
             Assert.True(File.Exists(Path.Combine(folder, port + ".rdb")));
+            Assert.True(File.Exists(Path.Combine(folder, nested + ".rdb")));
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
             lock (output)
             {

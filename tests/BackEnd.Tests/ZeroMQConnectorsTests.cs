@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using MessageShark;
 using Phoenix.ZeroMQConnectors;
 using Xunit;
@@ -66,8 +67,8 @@ namespace BackEnd.Tests
             using (var sender = new ZeroMQSender(address))
             {
                 receiver.ErrorReceived = ex => { lock (errors) errors.Add(ex); };
-                receiver.Register<Order>(Take);
-                receiver.Register<Order, Receipt>(Reply);
+                receiver.Register<Order>(order => Take(order));
+                receiver.Register<Order, Receipt>(order => Reply(order));
                 receiver.Start();
 
                 sender.Send(new Order { Text = "sync" });
@@ -77,6 +78,8 @@ namespace BackEnd.Tests
                 Assert.True(Arrived.WaitOne(5000));
                 lock (Taken) Assert.Contains("async", Taken);
 
+                // a command is keyed by the type it is sent as: nothing handles IZeroMQCommand
+                Assert.Contains("No handler is registered for IZeroMQCommand", Assert.Throws<ZeroMQFaultException>(() => sender.Send<IZeroMQCommand>(new Order { Text = "stray" })).Message);
                 Assert.Equal("HELLO", sender.Send<Order, Receipt>(new Order { Text = "hello" }).Text);
 
                 Assert.Contains("handler failed", Assert.Throws<ZeroMQFaultException>(() => sender.Send(new Order { Text = "fail" })).Message);
@@ -93,12 +96,23 @@ namespace BackEnd.Tests
             using (var server = new ZeroMQServer(address))
             using (var client = new ZeroMQClient(address))
             {
-                server.Register<Order, Receipt>(order => new Receipt { Text = order.Text + "!" });
+                server.Register<Order, Receipt>(order => order.Text == "fail" ? throw new InvalidOperationException() : new Receipt { Text = order.Text + "!" });
                 server.Start();
 
+                Assert.Null(client.Send<Order, Receipt>(new Order { Text = "fail" }));
                 Assert.Equal("hi!", client.Send<Order, Receipt>(new Order { Text = "hi" }).Text);
             }
             using (new ZeroMQServer(address)) { }
+        }
+
+        [Fact]
+        public void ClientTimesOutWhenNoServerAnswers()
+        {
+            using (var client = new ZeroMQClient(Address()))
+            {
+                var send = Task.Run(() => client.Send<Order, Receipt>(new Order { Text = "hi" }));
+                Assert.IsType<TimeoutException>(Assert.Throws<AggregateException>(() => send.Wait(20000)).InnerException);
+            }
         }
 
         [Theory]

@@ -56,7 +56,7 @@ namespace AssemblyMerger
         {
             var process = Process.Start(new ProcessStartInfo
                                             {
-                                                Arguments = arguments,
+                                                Arguments = Environment.ExpandEnvironmentVariables(arguments),
                                                 FileName = "ILMerge.exe",
                                                 UseShellExecute = false,
                                                 CreateNoWindow = true,
@@ -64,6 +64,8 @@ namespace AssemblyMerger
                                                 RedirectStandardOutput = true
                                             });
             process.WaitForExit();
+            if (process.ExitCode != 0)
+                throw new InvalidOperationException(string.Format("ILMerge exited with code {0}: {1}", process.ExitCode, arguments));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using Phoenix.ZeroMQConnectors;
 
 namespace Phoenix.ZeroMQConnectors
@@ -22,7 +23,12 @@ namespace Phoenix.ZeroMQConnectors
             var type = typeof(TResponse);
             var cmdBuf = new ZeroMQCommand(request, type.Name).Serialize();
             Socket.Send(cmdBuf);
-            var bytes = Socket.Recv();            
+            var bytes = Socket.Recv(Timeout);
+            if (bytes == null)
+            {
+                Reconnect();
+                throw new TimeoutException(string.Format("No response from {0} within {1}", _address, Timeout));
+            }
             return bytes.Deserialize<IZeroMQResponse>() as TResponse;            
         }                
     }

@@ -62,30 +62,32 @@ namespace Phoenix.ZeroMQConnectors
             where TRequest : class
             where TResponse : class
         {
-            var dm = new DynamicMethod(func.Method.Name + "func", _objectType, _objParams, true);
+            var dm = new DynamicMethod(func.Method.Name + "func", _objectType, new[] { typeof(Func<TRequest, TResponse>), _objectType }, true);
             var ilGenerator = dm.GetILGenerator();
 
             ilGenerator.Emit(OpCodes.Ldarg_0);
+            ilGenerator.Emit(OpCodes.Ldarg_1);
             ilGenerator.Emit(OpCodes.Isinst, typeof(TRequest));
-            ilGenerator.Emit(OpCodes.Call, func.Method);
+            ilGenerator.Emit(OpCodes.Callvirt, typeof(Func<TRequest, TResponse>).GetMethod("Invoke"));
             ilGenerator.Emit(OpCodes.Isinst, typeof(object));
             ilGenerator.Emit(OpCodes.Ret);
 
-            return dm.CreateDelegate(typeof(Func<object, object>)) as Func<object, object>;
+            return dm.CreateDelegate(typeof(Func<object, object>), func) as Func<object, object>;
         }
 
         private static Action<object> GetAction<TCommand>(Action<TCommand> action)
             where TCommand : class
         {
-            var dm = new DynamicMethod(action.Method.Name + "action", typeof(void), _objParams, true);
+            var dm = new DynamicMethod(action.Method.Name + "action", typeof(void), new[] { typeof(Action<TCommand>), _objectType }, true);
             var ilGenerator = dm.GetILGenerator();
 
             ilGenerator.Emit(OpCodes.Ldarg_0);
+            ilGenerator.Emit(OpCodes.Ldarg_1);
             ilGenerator.Emit(OpCodes.Isinst, typeof(TCommand));
-            ilGenerator.Emit(OpCodes.Call, action.Method);
+            ilGenerator.Emit(OpCodes.Callvirt, typeof(Action<TCommand>).GetMethod("Invoke"));
             ilGenerator.Emit(OpCodes.Ret);
 
-            return dm.CreateDelegate(typeof(Action<object>)) as Action<object>;
+            return dm.CreateDelegate(typeof(Action<object>), action) as Action<object>;
         }
 
         public void Register<TRequest, TResponse>(Func<TRequest, TResponse> command)
@@ -140,6 +142,7 @@ namespace Phoenix.ZeroMQConnectors
                 {
                     OnErrorReceived(ex);
                 }
+                _handle.Unregister(null);
                 _handle = ThreadPool.RegisterWaitForSingleObject(_reset, ProcessEvent, null, 1, true);
             }
             else
@@ -170,7 +173,7 @@ namespace Phoenix.ZeroMQConnectors
                 Action<object> action = _commandActions.ContainsKey(cmdKey) ? _commandActions[cmdKey] : null;
                 if (func == null && action == null)
                 {
-                    return;
+                    throw new ZeroMQFaultException(string.Format("No handler is registered for {0}", cmdKey));
                 }
                 if (cmd.Pattern == ZeroPatternType.RequestResponse)
                 {

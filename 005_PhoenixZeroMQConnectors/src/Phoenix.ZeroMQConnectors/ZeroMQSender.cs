@@ -87,6 +87,11 @@ namespace Phoenix.ZeroMQConnectors
             }
             catch (Exception)
             {
+                if (sock != null)
+                {
+                    sock.Dispose();
+                }
+                sock = null;
                 if (retry < RETRY_COUNT)
                 {
                     var count = retry + 1;
@@ -137,7 +142,8 @@ namespace Phoenix.ZeroMQConnectors
 
                 if (sendResult != SendStatus.Sent)
                 {
-                    Send(zeroCmd);
+                    Send(cmd);
+                    return;
                 }
 
                 var recvBuffer = Socket.Recv(Timeout);

@@ -42,17 +42,19 @@ namespace Phoenix.ZeroMQConnectors
         {
             while(_running)
             {
+                var received = false;
+                IZeroMQResponse response = null;
                 try
                 {
                     var recBuf = Socket.Recv();
+                    received = true;
                     var cmd = recBuf.Deserialize<ZeroMQCommand>();
                     if(!_commandDelegates.ContainsKey(cmd.ID))
                     {
                         continue;
                     }
                     var method = _commandDelegates[cmd.ID];
-                    var response = method.DynamicInvoke(cmd.Request) as IZeroMQResponse;
-                    Socket.Send(response.Serialize());
+                    response = method.DynamicInvoke(cmd.Request) as IZeroMQResponse;
                 }               
                 catch (AccessViolationException ave)
                 {
@@ -62,6 +64,14 @@ namespace Phoenix.ZeroMQConnectors
                 catch(Exception ex)
                 {
                     OnErrorReceived(ex);
+                }
+                finally
+                {
+                    // a REP socket takes its next request only once it has replied: null when none came
+                    if (received)
+                    {
+                        Socket.Send(MessageSharkSerializer.Serialize(response));
+                    }
                 }
             }
         }

@@ -61,7 +61,7 @@ namespace PSBUtil
 
             _currentName = newBackplane;
 
-            Task.Factory.StartNew(() => Reset(shouldWipe)).ContinueWith(t => Dispatcher.Invoke(new Action(() => MessageBox.Show("Successfully switched backplane"))));
+            Task.Factory.StartNew(() => Reset(shouldWipe)).ContinueWith(t => Dispatcher.Invoke(new Action(() => MessageBox.Show(t.IsFaulted ? t.Exception.InnerException.Message : t.Result ? "Successfully switched backplane" : statusBarText.Text))));
         }
 
         private void UpdateStatus(string message)
@@ -69,14 +69,14 @@ namespace PSBUtil
             Dispatcher.Invoke(new Action(() => statusBarText.Text = message));
         }
 
-        private void Reset(bool wipe)
+        private bool Reset(bool wipe)
         {
             var programFiles = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
             var pSBDirectory = Directory.GetDirectories(programFiles).FirstOrDefault(x => x.IndexOf("PServiceBus", StringComparison.OrdinalIgnoreCase) > 0);
             if (String.IsNullOrWhiteSpace(pSBDirectory))
             {
                 UpdateStatus("Could not find any installation of PServiceBus on this machine. Press exit application");
-                return;
+                return false;
             }
             var allServices = ServiceController.GetServices();
             var monitor = allServices.FirstOrDefault(x => x.ServiceName.IndexOf("PServiceBus.ServiceMonitor", StringComparison.OrdinalIgnoreCase) >= 0);
@@ -140,6 +140,7 @@ namespace PSBUtil
                 x.WaitForStatus(ServiceControllerStatus.Running);
             });
             UpdateStatus("PServiceBus Reset Successfully.");
+            return true;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -76,7 +76,7 @@ namespace RedisServer
             var process = Process.Start(startInfo);
             var processWaitThread = new Thread(() => process.WaitForExit());
 
-            var port = configFileName.Split('.')[0];
+            var port = Path.GetFileName(configFileName).Split('.')[0];
             var ruleName = "RedisServer" + port;
 
             processWaitThread.SetApartmentState(ApartmentState.STA);
@@ -109,8 +109,8 @@ namespace RedisServer
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
-            var process = Process.Start(startInfo);
-            process.WaitForExit();
+            using (var process = Process.Start(startInfo))
+                process.WaitForExit();
         }
 
         protected override void OnShutdown()
@@ -124,7 +124,7 @@ namespace RedisServer
             ExecuteFile("sc.exe", string.Format("failure \"{0}\" reset= 0 actions= restart/1000/run/1000/reboot/1000", EscapeArgument(_serviceName)));
 
             var configs = new DirectoryInfo("configs").GetFiles("*.conf", SearchOption.AllDirectories).ToList();
-            configs.ForEach(config => StartRedisServer(config.Name));
+            configs.ForEach(config => StartRedisServer(config.FullName.Substring(Path.GetFullPath("configs").Length + 1)));
         }
 
         protected override void OnStop()

@@ -77,9 +77,8 @@ namespace ServiceInstaller
             info.WindowStyle = ProcessWindowStyle.Hidden;
 
 
-            var process = Process.Start(info);
-
-            process.WaitForExit();
+            using (var process = Process.Start(info))
+                process.WaitForExit();
         }
 
         static void UnInstall()
