@@ -8,7 +8,7 @@ namespace Phoenix.RedisConnectors {
 
     public abstract class RedisServerBase : IDisposable {
         internal const int TIMEOUT = 10000;
-        internal static readonly TimeSpan Timeout = TimeSpan.FromMilliseconds(10000d);
+        internal static readonly TimeSpan Timeout = TimeSpan.FromMilliseconds(TIMEOUT);
         const int RETRY_COUNT = 10;
         protected System.Collections.Concurrent.ConcurrentDictionary<int, RedisNativeClient> _connections;
 
@@ -89,7 +89,6 @@ namespace Phoenix.RedisConnectors {
         Dictionary<string, Func<object, object>> _commandFuncs;
         Dictionary<string, Action<object>> _commandActions;
         static readonly Type _objectType = typeof(object);
-        static readonly Type[] _objParams = new Type[] { _objectType };
         readonly byte[] EMPTY_BUFFER = new byte[] { };
         ManualResetEvent _reset = new ManualResetEvent(false);
         RegisteredWaitHandle _handle;
@@ -161,27 +160,26 @@ namespace Phoenix.RedisConnectors {
         static Func<object, object> GetFunc<TRequest, TResponse>(Func<TRequest, TResponse> func)
             where TRequest : class
             where TResponse : class {
-            var func_func = new System.Reflection.Emit.DynamicMethod(func.Method.Name + "func", _objectType, new[] { typeof(Func<TRequest, TResponse>), _objectType }, true);
-            var il = func_func.GetILGenerator();
+            var method = new System.Reflection.Emit.DynamicMethod(func.Method.Name + "func", _objectType, new[] { typeof(Func<TRequest, TResponse>), _objectType }, true);
+            var il = method.GetILGenerator();
             il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); // the handler, target and all
             il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
             il.Emit(System.Reflection.Emit.OpCodes.Isinst, typeof(TRequest)); //obj => obj as TRequest
             il.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Func<TRequest, TResponse>).GetMethod("Invoke"));
             il.Emit(System.Reflection.Emit.OpCodes.Isinst, typeof(object)); // -> as object
             il.Emit(System.Reflection.Emit.OpCodes.Ret);
-            var dele = func_func.CreateDelegate(typeof(Func<object, object>), func) as Func<object, object>;
-            return dele;
+            return method.CreateDelegate(typeof(Func<object, object>), func) as Func<object, object>;
         }
         static Action<object> GetAction<TCommand>(Action<TCommand> action)
             where TCommand : class {
-            var func_action = new System.Reflection.Emit.DynamicMethod(action.Method.Name + "action", typeof(void), new[] { typeof(Action<TCommand>), _objectType }, true);
-            var il = func_action.GetILGenerator();
+            var method = new System.Reflection.Emit.DynamicMethod(action.Method.Name + "action", typeof(void), new[] { typeof(Action<TCommand>), _objectType }, true);
+            var il = method.GetILGenerator();
             il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0); // the handler, target and all
             il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
             il.Emit(System.Reflection.Emit.OpCodes.Isinst, typeof(TCommand));
             il.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Action<TCommand>).GetMethod("Invoke"));
             il.Emit(System.Reflection.Emit.OpCodes.Ret);
-            return func_action.CreateDelegate(typeof(Action<object>), action) as Action<object>;
+            return method.CreateDelegate(typeof(Action<object>), action) as Action<object>;
         }
         public void Register<TRequest, TResponse>(Func<TRequest, TResponse> command)
             where TRequest : class
@@ -209,9 +207,9 @@ namespace Phoenix.RedisConnectors {
         private void ProcessEvent(object state, bool timeout) {
             if(timeout) {
                 try {
-                    var rr = Connection.BRPop(_requestName, 0);
-                    if(rr != null) {
-                        var buffer = rr[1];
+                    var request = Connection.BRPop(_requestName, 0);
+                    if(request != null) {
+                        var buffer = request[1];
                         HandleCommand(buffer);
                     }
                 } catch(Exception ex) {
@@ -311,8 +309,8 @@ namespace Phoenix.RedisConnectors {
         public void Send<TCommand>(TCommand cmd)
             where TCommand : class {
             try {
-                var commandID = (Guid.NewGuid()).ToString();
-                var send = (cmd as IRedisCommand);
+                var commandID = Guid.NewGuid().ToString();
+                var send = cmd as IRedisCommand;
                 send.Pattern = RedisPatternType.OneWay;
                 send.Key = typeof(TCommand).Name;
                 send.CommandID = commandID;
@@ -332,8 +330,8 @@ namespace Phoenix.RedisConnectors {
         public TResponse Send<TRequest, TResponse>(TRequest req)
             where TRequest : class
             where TResponse : class {
-            var commandID = (Guid.NewGuid()).ToString();
-            var send = (req as IRedisCommand);
+            var commandID = Guid.NewGuid().ToString();
+            var send = req as IRedisCommand;
             send.IsAsync = false;
             send.Pattern = RedisPatternType.RequestResponse;
             send.CommandID = commandID;
