@@ -1,5 +1,4 @@
 using System;
-using Phoenix.ZeroMQConnectors;
 
 namespace Phoenix.ZeroMQConnectors
 {
@@ -20,8 +19,7 @@ namespace Phoenix.ZeroMQConnectors
             where TRequest : IZeroMQRequest
             where TResponse : class, IZeroMQResponse
         {
-            var type = typeof(TResponse);
-            var cmdBuf = new ZeroMQCommand(request, type.Name).Serialize();
+            var cmdBuf = new ZeroMQCommand(request, typeof(TResponse).Name).Serialize();
             Socket.Send(cmdBuf);
             var bytes = Socket.Recv(Timeout);
             if (bytes == null)

@@ -24,14 +24,12 @@ namespace Phoenix.ZeroMQConnectors
         public Action<Exception> ErrorReceived { get; set; }
 
         private static readonly Type _objectType;
-        private static readonly Type[] _objParams;
 
         #region constructor
 
         static ZeroMQReceiver()
         {
             _objectType = typeof(object);
-            _objParams = new[] { _objectType };
             ZeroMQCommandReply.Register();
         }
 
@@ -154,7 +152,7 @@ namespace Phoenix.ZeroMQConnectors
         [HandleProcessCorruptedStateExceptions]
         private void HandleCommand()
         {
-            var responsed = false;
+            var responded = false;
             var socket = Socket;
             if (socket == null)
             {
@@ -194,12 +192,11 @@ namespace Phoenix.ZeroMQConnectors
                     Exception e = null;
                     if (cmd.IsAsync)
                     {
-                        var opt = new Tuple<Action<object>, IZeroMQCommand>(action, cmd);
                         Task.Factory.StartNew(o =>
                         {
                             var options = (Tuple<Action<object>, IZeroMQCommand>)o;
                             options.Item1(options.Item2);
-                        }, opt).HandleFault(ErrorReceived);
+                        }, new Tuple<Action<object>, IZeroMQCommand>(action, cmd)).HandleFault(ErrorReceived);
                     }
                     else
                     {
@@ -214,7 +211,7 @@ namespace Phoenix.ZeroMQConnectors
                         }
                     }
                     SendEmptyResponse(e);
-                    responsed = true;
+                    responded = true;
                 }
             }
             catch(SEHException seh)
@@ -232,7 +229,7 @@ namespace Phoenix.ZeroMQConnectors
             }
             catch (Exception ex)
             {
-                if (!responsed)
+                if (!responded)
                 {
                     SendEmptyResponse(ex);
                 }

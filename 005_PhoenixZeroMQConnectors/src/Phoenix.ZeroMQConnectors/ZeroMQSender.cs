@@ -94,8 +94,7 @@ namespace Phoenix.ZeroMQConnectors
                 sock = null;
                 if (retry < RETRY_COUNT)
                 {
-                    var count = retry + 1;
-                    sock = GetSocket(count);
+                    sock = GetSocket(retry + 1);
                 }
             }
             if (sock == null)

@@ -9,8 +9,8 @@ namespace Phoenix.ZeroMQConnectors
         [HandleProcessCorruptedStateExceptions]
         public static byte[] Recv(this ZmqSocket socket, TimeSpan? timeout = null)
         {
-            int retVal;
-            return socket.Receive(null, timeout ?? TimeSpan.MaxValue, out retVal);
+            int size;
+            return socket.Receive(null, timeout ?? TimeSpan.MaxValue, out size);
         }
 
         [HandleProcessCorruptedStateExceptions]
