@@ -134,7 +134,7 @@ namespace Phoenix.DataAccess
                     obj[name] = value == DBNull.Value ? null : value;
                 }
                 
-                yield return (object)obj;
+                yield return obj;
             }
         }
 
@@ -164,7 +164,7 @@ namespace Phoenix.DataAccess
 
             while (reader.Read())
             {
-                T obj = Phoenix.ReflectionExtensions.ILHelper.New<T>();
+                T obj = ILHelper.New<T>();
                
                 var count = reader.FieldCount;
 

@@ -60,19 +60,19 @@ namespace Phoenix.DataAccess
 			if (expression as BinaryExpression != null)
 			{
 				var binaryexpression = expression as BinaryExpression;
-				bool parenteses = binaryexpression.Left != null && binaryexpression.Right != null;
-				if (parenteses) builder.Append("(");
+				bool parentheses = binaryexpression.Left != null && binaryexpression.Right != null;
+				if (parentheses) builder.Append("(");
 				WalkExpression(binaryexpression.Left, builder);
 				var right = new StringBuilder();
 				WalkExpression(binaryexpression.Right, right);
 				var isNull = right.ToString() == "NULL";
 				builder.AppendFormat(" {0} ", isNull && binaryexpression.NodeType == ExpressionType.Equal ? "IS" : isNull && binaryexpression.NodeType == ExpressionType.NotEqual ? "IS NOT" : GetOperator(binaryexpression.NodeType));
 				builder.Append(right);
-				if (parenteses) builder.Append(")");
+				if (parentheses) builder.Append(")");
 			}
 			else if (expression as MemberExpression != null)
 			{
-				var memberexpression = (expression as MemberExpression);
+				var memberexpression = expression as MemberExpression;
 				if (!(memberexpression.Expression is ParameterExpression))
 					builder.Append(Normalize(Expression.Lambda(memberexpression).Compile().DynamicInvoke()));
 				else

@@ -24,11 +24,7 @@ namespace Phoenix.ReflectionExtensions
 
 		public static TClass New<TClass>() where TClass : class
 		{
-			Func<Object> f = ExpressionNew(typeof(TClass));
-
-			var instance = f() as TClass;
-
-			return instance;
+			return ExpressionNew(typeof(TClass))() as TClass;
 		}		
 
 		private static Func<Object> ExpressionNew<T>() where T : class
