@@ -41,10 +41,10 @@ namespace AssemblyMerger
             {
                 var directoryInfo = new DirectoryInfo("Binaries");
                 var fileEntries =
-                    directoryInfo.GetFiles().Where(@file => !_excludeList.Contains(@file.Name)).ToList();
+                    directoryInfo.GetFiles().Where(file => !_excludeList.Contains(file.Name)).ToList();
                 try
                 {
-                    fileEntries.ForEach(@file => @file.Delete());
+                    fileEntries.ForEach(file => file.Delete());
                 }
                 catch
                 {

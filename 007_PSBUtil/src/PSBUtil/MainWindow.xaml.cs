@@ -32,28 +32,24 @@ namespace PSBUtil
             }
             var newBackplane = ((ComboBoxItem)backplanes.SelectedItem).Content as String;
             newBackplane = newBackplane.ToLower();
-            string cfile;
             string fileContent;
             var fileList = Directory.GetFiles(Environment.CurrentDirectory, "*.config", SearchOption.AllDirectories);
-            foreach (string t in fileList)
+            foreach (string cfile in fileList)
             {
-                cfile = t;
                 fileContent = File.ReadAllText(cfile);
                 fileContent = fileContent.Replace(string.Format("app.{0}.xml", _currentName), string.Format("app.{0}.xml", newBackplane));
                 File.WriteAllText(cfile, fileContent);
             }
             fileList = Directory.GetFiles(Environment.CurrentDirectory, "*configurations.xml", SearchOption.AllDirectories);
-            foreach (string t in fileList)
+            foreach (string cfile in fileList)
             {
-                cfile = t;
                 fileContent = File.ReadAllText(cfile);
                 fileContent = fileContent.Replace(string.Format("configurations.{0}.xml", _currentName), string.Format("configurations.{0}.xml", newBackplane));
                 File.WriteAllText(cfile, fileContent);
             }
             fileList = Directory.GetFiles(Environment.CurrentDirectory, "*services.xml", SearchOption.AllDirectories);
-            foreach (string t in fileList)
+            foreach (string cfile in fileList)
             {
-                cfile = t;
                 fileContent = File.ReadAllText(cfile);
                 fileContent = fileContent.Replace(string.Format("services.{0}.xml", _currentName), string.Format("services.{0}.xml", newBackplane));
                 File.WriteAllText(cfile, fileContent);
@@ -72,8 +68,8 @@ namespace PSBUtil
         private bool Reset(bool wipe)
         {
             var programFiles = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
-            var pSBDirectory = Directory.GetDirectories(programFiles).FirstOrDefault(x => x.IndexOf("PServiceBus", StringComparison.OrdinalIgnoreCase) > 0);
-            if (String.IsNullOrWhiteSpace(pSBDirectory))
+            var psbDirectory = Directory.GetDirectories(programFiles).FirstOrDefault(x => x.IndexOf("PServiceBus", StringComparison.OrdinalIgnoreCase) > 0);
+            if (String.IsNullOrWhiteSpace(psbDirectory))
             {
                 UpdateStatus("Could not find any installation of PServiceBus on this machine. Press exit application");
                 return false;
@@ -101,7 +97,7 @@ namespace PSBUtil
             UpdateStatus("Stopping PServiceBus Services Completed");
 
             if (_currentName.Equals("redis", StringComparison.OrdinalIgnoreCase)
-                && Directory.Exists(String.Format("{0}/Redis Server/", pSBDirectory)))
+                && Directory.Exists(String.Format("{0}/Redis Server/", psbDirectory)))
             {
                 UpdateStatus("Stopping PServiceBus.Redis Server");
                 if (redisServer.Status != ServiceControllerStatus.Stopped)
@@ -112,7 +108,7 @@ namespace PSBUtil
                 if (wipe)
                 {
                     UpdateStatus("Clearing Redis database files");
-                    var files = Directory.GetFiles(String.Format("{0}/Redis Server/", pSBDirectory), "*.rdb", SearchOption.TopDirectoryOnly).ToList();
+                    var files = Directory.GetFiles(String.Format("{0}/Redis Server/", psbDirectory), "*.rdb", SearchOption.TopDirectoryOnly).ToList();
                     files.ForEach(x =>
                     {
                         try { File.Delete(x); }
@@ -155,8 +151,8 @@ namespace PSBUtil
             var allFiles = allConfigFiles.Select(x => x.Name).Distinct();
             foreach (var file in allFiles)
             {
-                var file1 = file.Split('.')[1];
-                var displayName = file1[0].ToString().ToUpper() + file1.Substring(1);
+                var name = file.Split('.')[1];
+                var displayName = name[0].ToString().ToUpper() + name.Substring(1);
                 backplanes.Items.Add(new ComboBoxItem
                 {
                     Content = displayName,

@@ -12,7 +12,7 @@ namespace ServiceInstaller
     {
         const string INSTALL_UTIL_FILENAME = @"C:\Windows\Microsoft.NET\Framework\v4.0.30319\InstallUtil.exe";
         static IServiceInstaller _serviceInstaller;
-        static string[] services = new string[0];        
+        static string[] _serviceNames = new string[0];        
 
         static Regex serviceRegex = new Regex(@"services=(?<Services>.*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);        
 
@@ -37,7 +37,7 @@ namespace ServiceInstaller
             
             _serviceInstaller = Activator.CreateInstance(type) as IServiceInstaller;
             if (match.Success)
-                services = match.Groups["Services"].Value.Split(',');
+                _serviceNames = match.Groups["Services"].Value.Split(',');
 
             if (install)
                 Install();
@@ -51,7 +51,7 @@ namespace ServiceInstaller
             {
                 var services = _serviceInstaller.Services;
 
-                services = Program.services.Length > 0 ? services.Where(serviceInfo => Program.services.Any(service => serviceInfo.Name == service)) : services;
+                services = _serviceNames.Length > 0 ? services.Where(serviceInfo => _serviceNames.Any(service => serviceInfo.Name == service)) : services;
 
                 return services;
 
